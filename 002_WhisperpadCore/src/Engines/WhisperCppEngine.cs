@@ -138,7 +138,7 @@ public sealed partial class WhisperCppEngine : ITranscriptionEngine
     /// </summary>
     public string Hardware => RuntimeOptions.LoadedLibrary switch
     {
-        RuntimeLibrary.Cuda12 or RuntimeLibrary.Cuda11 => "graphics card (CUDA)",
+        RuntimeLibrary.Cuda12 or RuntimeLibrary.Cuda => "graphics card (CUDA)",
         RuntimeLibrary.Vulkan => _gpuName is null ? "graphics card (Vulkan)" : $"{_gpuName} (Vulkan)",
         null => _useGpu ? "graphics card if available" : "CPU",
         _ => $"CPU, {EngineFactory.CpuThreads} threads"
