@@ -51,5 +51,5 @@ internal static class Announcer
     }
 
     /// <summary>The native handle of <paramref name="window"/>, as the Win32 layer wants it.</summary>
-    public static nint Hwnd(Window window) => WinRT.Interop.WindowNative.GetWindowHandle(window);
+    public static nint Hwnd(this Window window) => WinRT.Interop.WindowNative.GetWindowHandle(window);
 }

@@ -181,7 +181,7 @@ internal static class AppHost
 
         // Registration uses MOD_NOREPEAT, so holding the keys yields one press; presses while busy
         // are ignored, so a second press cannot start another recording.
-        if (Settings.HotkeyMode == HotkeyMode.PushToTalk && HotkeyGesture.TryParse(Settings.Hotkey, out var gesture))
+        if (Settings.HotkeyMode == HotkeyMode.HoldToTalk && HotkeyGesture.TryParse(Settings.Hotkey, out var gesture))
         {
             // Record while the keys stay down; stop when the dictation key is released.
             if (Controller.State != DictationState.Idle) return;

@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using Whisperpad.Core;
+using Whisperpad.Core.Platform;
 
 namespace Whisperpad.App.Services;
 

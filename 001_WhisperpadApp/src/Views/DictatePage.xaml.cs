@@ -86,7 +86,7 @@ public sealed partial class DictatePage : Page
 
         // Intro names the gesture that matches the settings.
         Intro.Text = "Press " + settings.Hotkey + " in any app to start dictating" +
-                     (settings.HotkeyMode == HotkeyMode.Hold
+                     (settings.HotkeyMode == HotkeyMode.HoldToTalk
                          ? ", and release it to insert the text."
                          : ", and press it again to insert the text.") +
                      " Escape cancels. The button below dictates into this window and the clipboard instead.";
@@ -126,7 +126,7 @@ public sealed partial class DictatePage : Page
             : current.Name + " is not ready. Pick a model that is, or open the Models page to download it.";
 
         // Languages follow the catalog.
-        var languages = ModelCatalog.Languages.Select(l => new Choice(l.Code, l.Name)).ToList();
+        var languages = ModelCatalog.Languages.Select(l => new Choice(l.Code, l.Display)).ToList();
         LanguageBox.ItemsSource = languages;
         // A stored language that is not in the catalog shows as the first catalog entry, but the
         // setting is not rewritten until the user picks one.
@@ -134,9 +134,9 @@ public sealed partial class DictatePage : Page
 
         ModelNote.Text = current.Kind switch
         {
-            ModelKind.BaseMultilingual or ModelKind.Turbo =>
+            ModelKind.SherpaQwen3 or ModelKind.WhisperCpp =>
                 current.Languages + ". It identifies the language itself, so the language setting is not needed.",
-            ModelKind.MultilingualLocal =>
+            ModelKind.SherpaCohere =>
                 current.Languages + ". Set the language for best results; English is used on automatic.",
             ModelKind.Cloud => "Audio is sent to the provider over an encrypted connection when you finish speaking.",
             _ => current.Languages + "."

@@ -14,7 +14,7 @@ public sealed class ModelItem : INotifyPropertyChanged
 
     public ModelInfo Model { get; }
 
-    public string Title => Model.Recommended ? $"{Model.Name} (recommended)" : Model.Name;
+    public string Title => Model.IsRecommended ? $"{Model.Name} (recommended)" : Model.Name;
 
     public string StatusText
     {

@@ -206,7 +206,7 @@ public sealed partial class SettingsPage : Page
         var modifiers = HotkeyModifiers.None;
         if (Down(VirtualKey.Control))
         {
-            modifiers |= HotkeyModifiers.Control;
+            modifiers |= HotkeyModifiers.Ctrl;
         }
 
         if (Down(VirtualKey.Menu))
@@ -221,7 +221,7 @@ public sealed partial class SettingsPage : Page
 
         if (Down(VirtualKey.LeftWindows) || Down(VirtualKey.RightWindows))
         {
-            modifiers |= HotkeyModifiers.Windows;
+            modifiers |= HotkeyModifiers.Win;
         }
 
         var gesture = new HotkeyGesture(modifiers, code);
@@ -248,7 +248,7 @@ public sealed partial class SettingsPage : Page
 
     private async void CheckUpdates_Click(object sender, RoutedEventArgs e)
     {
-        await UpdateService.CheckAsync(userInitiated: true);
+        await UpdateService.CheckAsync(userAsked: true);
     }
 
     private void OpenLogs_Click(object sender, RoutedEventArgs e)
