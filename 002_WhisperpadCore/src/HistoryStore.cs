@@ -38,8 +38,17 @@ public sealed class HistoryStore
         {
             var items = Load();
             items.Insert(0, entry);
-            if (items.Count > limit) items.RemoveRange(Math.Max(0, limit), items.Count - Math.Max(0, limit));
-            ProtectedFile.Write(_path, Purpose, JsonSerializer.Serialize(items));
+            var keep = Math.Max(0, limit);
+            if (items.Count > keep) items.RemoveRange(keep, items.Count - keep);
+            // A history that cannot be written must not stop the dictation from reaching the app.
+            try
+            {
+                ProtectedFile.Write(_path, Purpose, JsonSerializer.Serialize(items));
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException)
+            {
+                Log.Error("Could not save the history", ex);
+            }
         }
         Changed?.Invoke();
     }
