@@ -19,6 +19,10 @@ public sealed class AudioRecorder : IDisposable
     private TimeSpan _maxDuration;
     private TaskCompletionSource? _stopped;
 
+    /// <summary>Given when neither the chosen microphone nor a Windows default can be had.</summary>
+    private const string NoMicrophone =
+        "No microphone was found. Check one is connected and enabled in Windows sound settings.";
+
     /// <summary>Normalised 0 to 1 input level, for the UI's level meter.</summary>
     public event Action<float>? LevelChanged;
 
@@ -71,12 +75,12 @@ public sealed class AudioRecorder : IDisposable
             catch when (!string.IsNullOrEmpty(deviceId))
             {
                 Log.Warn("Selected microphone unavailable, using the Windows default");
-                device = e.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Communications);
+                try { device = e.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Communications); }
+                catch (Exception ex) { throw new InvalidOperationException(NoMicrophone, ex); }
             }
             catch (Exception ex)
             {
-                throw new InvalidOperationException(
-                    "No microphone was found. Check one is connected and enabled in Windows sound settings.", ex);
+                throw new InvalidOperationException(NoMicrophone, ex);
             }
 
             DeviceName = device.FriendlyName;

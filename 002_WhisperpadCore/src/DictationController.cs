@@ -17,7 +17,8 @@ public sealed partial class DictationController : IDisposable
     /// </summary>
     private readonly SemaphoreSlim _transition = new(1, 1);
     /// <summary>
-    /// Serialises loading and unloading, so _engine and _engineSettings change together.
+    /// Serialises loading and unloading, so _engine and _engineSettings change together. A
+    /// transcription holds it while it uses the engine, so neither disposes the engine under it.
     /// </summary>
     private readonly SemaphoreSlim _engineGate = new(1, 1);
     private CancellationTokenSource? _transcribeCts;
@@ -111,9 +112,10 @@ public sealed partial class DictationController : IDisposable
             if (model.IsLocal) Status($"Loading {model.Name}…", error: false);
 
             var sw = Stopwatch.StartNew();
-            await engine.LoadAsync(CancellationToken.None).ConfigureAwait(false);
+            try { await engine.LoadAsync(CancellationToken.None).ConfigureAwait(false); }
+            catch { engine.Dispose(); throw; }
             // The engine is stored only after LoadAsync succeeds, so a failed load leaves _engine
-            // null.
+            // null and its own resources are released above.
             _engine = engine;
             _engineSettings = Settings;
             Status($"Ready. Press {Settings.Hotkey} to dictate with {model.Name}.", error: false);
@@ -228,6 +230,7 @@ public sealed partial class DictationController : IDisposable
 
             // Transcription runs after the gate is released, so CancelAsync can take it and
             // cancel. TranscribeAndInsertAsync always returns the state to Idle.
+            _transcribeCts = new CancellationTokenSource();
             SetState(DictationState.Transcribing);
         }
         finally { _transition.Release(); }
@@ -249,7 +252,8 @@ public sealed partial class DictationController : IDisposable
             else if (State == DictationState.Transcribing)
             {
                 // This only signals. The state returns to Idle in TranscribeAndInsertAsync's
-                // finally. The token exists only once the engine call is under way.
+                // finally. The token is made with the Transcribing state, so a cancel while the
+                // model still loads counts too.
                 _transcribeCts?.Cancel();
             }
             else return;
@@ -263,6 +267,7 @@ public sealed partial class DictationController : IDisposable
 
     private async Task TranscribeAndInsertAsync(AudioClip raw)
     {
+        bool engineHeld = false;
         try
         {
             // Drop leading and trailing silence: Whisper hallucinates on it.
@@ -287,10 +292,11 @@ public sealed partial class DictationController : IDisposable
             // Returns at once if the same model and settings instance are loaded. It reports its
             // own errors, so a failure shows up here only as a null _engine.
             await ReloadEngineAsync().ConfigureAwait(false);
+            await _engineGate.WaitAsync(_transcribeCts!.Token).ConfigureAwait(false);
+            engineHeld = true;
             var engine = _engine ?? throw new Whisperpad.Core.Engines.TranscriptionException(
                 "The speech model is not loaded. See the status line for the reason.", null);
 
-            _transcribeCts = new CancellationTokenSource();
             var sw = Stopwatch.StartNew();
             string language = Settings.Language;
             var result = await engine.TranscribeAsync(
@@ -345,8 +351,9 @@ public sealed partial class DictationController : IDisposable
         }
         finally
         {
-            // The engine reference is kept and only the token is released. The state always ends
-            // Idle, whatever happened.
+            // The engine reference is kept; the engine gate and the token are released. The state
+            // always ends Idle, whatever happened.
+            if (engineHeld) _engineGate.Release();
             _transcribeCts?.Dispose();
             _transcribeCts = null;
             SetState(DictationState.Idle);
@@ -383,10 +390,12 @@ public sealed partial class DictationController : IDisposable
             if (State != DictationState.Idle) return null;
             // Using Transcribing makes the hotkey toggle a no-op and lets CancelAsync cancel the
             // file.
+            _transcribeCts = new CancellationTokenSource();
             SetState(DictationState.Transcribing);
         }
         finally { _transition.Release(); }
 
+        bool engineHeld = false;
         try
         {
             Status($"Reading {Path.GetFileName(path)}…", error: false);
@@ -395,10 +404,11 @@ public sealed partial class DictationController : IDisposable
             Speak("Transcribing file");
 
             await ReloadEngineAsync().ConfigureAwait(false);
+            await _engineGate.WaitAsync(_transcribeCts!.Token).ConfigureAwait(false);
+            engineHeld = true;
             var engine = _engine ?? throw new Whisperpad.Core.Engines.TranscriptionException(
                 "The speech model is not loaded. See the status line for the reason.", null);
 
-            _transcribeCts = new CancellationTokenSource();
             var sw = Stopwatch.StartNew();
 
             // Long files go through in pieces split at pauses.
@@ -433,6 +443,7 @@ public sealed partial class DictationController : IDisposable
         }
         finally
         {
+            if (engineHeld) _engineGate.Release();
             _transcribeCts?.Dispose();
             _transcribeCts = null;
             SetState(DictationState.Idle);

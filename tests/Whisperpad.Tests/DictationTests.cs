@@ -3,6 +3,7 @@ using Whisperpad.Core;
 namespace Whisperpad.Tests;
 
 /// <summary>The controller as AppHost builds it, with a UI-thread runner that records what it is handed.</summary>
+[Collection("WHISPERPAD_CLOUD_URL")]
 public class DictationControllerTests
 {
     private readonly List<string> _status = [];
@@ -51,6 +52,47 @@ public class DictationControllerTests
         Assert.Equal(DictationState.Idle, controller.State);
         Assert.Equal("Dictation cancelled.", _status[^1]);
         Assert.Null(controller.LastText);
+    }
+
+    [Fact]
+    public async Task ACancelWhileTheModelLoadsStopsTheDictation()
+    {
+        Environment.SetEnvironmentVariable("WHISPERPAD_TEST_AUDIO", TestSupport.ToneWav());
+        using var controller = Controller("parakeet-tdt-0.6b-v3");
+        controller.StatusChanged += (text, error) => { if (text.StartsWith("Loading")) _ = controller.CancelAsync(); };
+
+        await controller.StartAsync();
+        await controller.StopAsync();
+
+        Assert.Equal(DictationState.Idle, controller.State);
+        Assert.Null(controller.LastText);
+        Assert.Equal(0, _uiCalls);
+    }
+
+    [Fact]
+    public async Task UnloadingWaitsForTheTranscriptionThatUsesTheEngine()
+    {
+        var received = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var answer = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var server = new LocalServer(async (context, _) =>
+        {
+            received.TrySetResult();
+            await answer.Task;
+            await LocalServer.ReplyAsync(context, 200, "{\"text\":\"hello from the cloud\"}");
+        });
+        Environment.SetEnvironmentVariable("WHISPERPAD_CLOUD_URL", server.Url);
+        using var controller = Controller("cloud-openai");
+        controller.Vault.Set("openai", "key-0123456789abcdefghij");
+
+        var file = controller.TranscribeFileAsync(TestSupport.ToneWav());
+        await received.Task;
+        var unload = controller.UnloadEngineAsync("cloud-openai");
+        Assert.False(unload.IsCompleted);
+        answer.SetResult();
+
+        Assert.Equal("hello from the cloud", await file);
+        await unload;
+        Assert.Null(controller.Hardware);
     }
 
     [Fact]

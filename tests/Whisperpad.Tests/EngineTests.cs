@@ -54,6 +54,7 @@ public class LocalEngineTests
     }
 }
 
+[Collection("WHISPERPAD_CLOUD_URL")]
 public class CloudEngineTests
 {
     private const string Key = "key-0123456789abcdefghij";

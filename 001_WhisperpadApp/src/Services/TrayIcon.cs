@@ -15,7 +15,7 @@ internal sealed class TrayIcon : IDisposable
     private const uint NIM_ADD = 0, NIM_MODIFY = 1, NIM_DELETE = 2, NIM_SETVERSION = 4;
     private const uint NIF_MESSAGE = 0x1, NIF_ICON = 0x2, NIF_TIP = 0x4, NIF_SHOWTIP = 0x80;
     private const uint NOTIFYICON_VERSION_4 = 4;
-    private const uint WM_CONTEXTMENU = 0x7B, WM_LBUTTONUP = 0x0202;
+    private const uint WM_CONTEXTMENU = 0x7B;
     private const uint NIN_SELECT = 0x0400, NIN_KEYSELECT = 0x0401;
 
     public const int CmdToggle = 1, CmdOpen = 2, CmdQuit = 3, CmdCancel = 4;
@@ -123,7 +123,8 @@ internal sealed class TrayIcon : IDisposable
             case WM_CONTEXTMENU:
                 ShowMenu(x, y);
                 break;
-            case WM_LBUTTONUP:
+            // A click also sends WM_LBUTTONUP before NIN_SELECT; only NIN_SELECT opens the window,
+            // so one click opens it once.
             case NIN_SELECT:
             case NIN_KEYSELECT:
                 OpenRequested?.Invoke();
