@@ -13,7 +13,7 @@ public enum InsertionMethod { Paste, Type, ClipboardOnly }
 /// </summary>
 public enum ModelKind { SherpaTransducer, SherpaCohere, SherpaQwen3, WhisperCpp, Cloud }
 
-/// <summary>Modifier mask understood by WindowsHotkey (RegisterHotKey semantics).</summary>
+/// <summary>Modifier mask of the global hotkey (RegisterHotKey semantics).</summary>
 [Flags]
 public enum HotkeyModifiers : uint
 {
