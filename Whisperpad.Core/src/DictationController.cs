@@ -1,12 +1,14 @@
 using System.Diagnostics;
 using System.Text.RegularExpressions;
+using Whisperpad.Core.Engines;
+using Whisperpad.Core.Platform;
 
 namespace Whisperpad.Core;
 
 public sealed partial class DictationController : IDisposable
 {
     private readonly AudioRecorder _recorder = new();
-    private readonly Whisperpad.Core.Platform.TextInserter _inserter = new();
+    private readonly TextInserter _inserter = new();
     /// <summary>
     /// Clipboard and keystroke insertion are always routed through this delegate.
     /// </summary>
@@ -29,7 +31,7 @@ public sealed partial class DictationController : IDisposable
     /// </summary>
     private volatile bool _starting;
     private bool _insertResult = true;
-    private Whisperpad.Core.Engines.ITranscriptionEngine? _engine;
+    private ITranscriptionEngine? _engine;
     /// <summary>
     /// The settings instance the engine was loaded with. It is compared by reference, not by value.
     /// </summary>
@@ -55,7 +57,7 @@ public sealed partial class DictationController : IDisposable
     public ModelStore Models { get; }
     public ApiKeyVault Vault { get; }
     public HistoryStore History { get; }
-    public Whisperpad.Core.Platform.TextInserter Inserter => _inserter;
+    public TextInserter Inserter => _inserter;
     public DictationState State { get; private set; } = DictationState.Idle;
     /// <summary>
     /// An unknown model id falls back to the first local model.
@@ -108,7 +110,7 @@ public sealed partial class DictationController : IDisposable
                 return;
             }
 
-            var engine = Whisperpad.Core.Engines.EngineFactory.Create(model, Models, Vault, Settings);
+            var engine = EngineFactory.Create(model, Models, Vault, Settings);
             if (model.IsLocal) Status($"Loading {model.Name}…", error: false);
 
             var sw = Stopwatch.StartNew();
@@ -124,7 +126,7 @@ public sealed partial class DictationController : IDisposable
         catch (Exception ex)
         {
             Log.Error("Model load failed", ex);
-            Status(ex is Whisperpad.Core.Engines.TranscriptionException ? ex.Message : "Could not load the model: " + ex.Message,
+            Status(ex is TranscriptionException ? ex.Message : "Could not load the model: " + ex.Message,
                 error: true);
         }
         finally
@@ -201,7 +203,7 @@ public sealed partial class DictationController : IDisposable
             _insertResult = insertIntoFocusedApp;
             _recordClock = Stopwatch.StartNew();
             SetState(DictationState.Recording);
-            if (Settings.PlaySounds) Whisperpad.Core.Platform.Sounds.Start();
+            if (Settings.PlaySounds) Sounds.Start();
             Speak("Recording");
             Status($"Recording from {_recorder.DeviceName}. Press {Settings.Hotkey} again to finish, or Escape to cancel.", error: false);
         }
@@ -235,7 +237,7 @@ public sealed partial class DictationController : IDisposable
         }
         finally { _transition.Release(); }
 
-        if (Settings.PlaySounds) Whisperpad.Core.Platform.Sounds.Stop();
+        if (Settings.PlaySounds) Sounds.Stop();
         await TranscribeAndInsertAsync(raw).ConfigureAwait(false);
     }
 
@@ -260,7 +262,7 @@ public sealed partial class DictationController : IDisposable
         }
         finally { _transition.Release(); }
 
-        if (Settings.PlaySounds) Whisperpad.Core.Platform.Sounds.Cancelled();
+        if (Settings.PlaySounds) Sounds.Cancelled();
         Speak("Cancelled");
         Status("Dictation cancelled.", error: false);
     }
@@ -294,13 +296,12 @@ public sealed partial class DictationController : IDisposable
             await ReloadEngineAsync().ConfigureAwait(false);
             await _engineGate.WaitAsync(_transcribeCts!.Token).ConfigureAwait(false);
             engineHeld = true;
-            var engine = _engine ?? throw new Whisperpad.Core.Engines.TranscriptionException(
+            var engine = _engine ?? throw new TranscriptionException(
                 "The speech model is not loaded. See the status line for the reason.", null);
 
             var sw = Stopwatch.StartNew();
-            string language = Settings.Language;
             var result = await engine.TranscribeAsync(
-                new Whisperpad.Core.Engines.TranscriptionRequest(clip, language, Settings.VocabularyHints),
+                new TranscriptionRequest(clip, Settings.Language, Settings.VocabularyHints),
                 _transcribeCts.Token).ConfigureAwait(false);
             double seconds = sw.Elapsed.TotalSeconds;
 
@@ -347,7 +348,7 @@ public sealed partial class DictationController : IDisposable
         catch (Exception ex)
         {
             Log.Error("Transcription failed", ex);
-            Fail(ex is Whisperpad.Core.Engines.TranscriptionException tx ? tx.Message : $"Transcription failed: {ex.Message}");
+            Fail(ex is TranscriptionException tx ? tx.Message : $"Transcription failed: {ex.Message}");
         }
         finally
         {
@@ -406,7 +407,7 @@ public sealed partial class DictationController : IDisposable
             await ReloadEngineAsync().ConfigureAwait(false);
             await _engineGate.WaitAsync(_transcribeCts!.Token).ConfigureAwait(false);
             engineHeld = true;
-            var engine = _engine ?? throw new Whisperpad.Core.Engines.TranscriptionException(
+            var engine = _engine ?? throw new TranscriptionException(
                 "The speech model is not loaded. See the status line for the reason.", null);
 
             var sw = Stopwatch.StartNew();
@@ -417,7 +418,7 @@ public sealed partial class DictationController : IDisposable
             foreach (var part in clip.SplitAtPauses(engine.Model.IsLocal ? 600 : 300))
             {
                 var r = await engine.TranscribeAsync(
-                    new Whisperpad.Core.Engines.TranscriptionRequest(new AudioClip(part), Settings.Language, Settings.VocabularyHints),
+                    new TranscriptionRequest(new AudioClip(part), Settings.Language, Settings.VocabularyHints),
                     _transcribeCts.Token).ConfigureAwait(false);
                 // Empty pieces are skipped, so the join does not add stray spaces.
                 if (r.Text.Length > 0) parts.Add(r.Text);
@@ -438,7 +439,7 @@ public sealed partial class DictationController : IDisposable
         catch (Exception ex)
         {
             Log.Error("File transcription failed", ex);
-            Fail(ex is Whisperpad.Core.Engines.TranscriptionException tx ? tx.Message : "Could not transcribe the file: " + ex.Message);
+            Fail(ex is TranscriptionException tx ? tx.Message : "Could not transcribe the file: " + ex.Message);
             return null;
         }
         finally
@@ -498,7 +499,7 @@ public sealed partial class DictationController : IDisposable
     private void Fail(string message)
     {
         Log.Warn("Told the user: " + message);
-        if (Settings.PlaySounds) Whisperpad.Core.Platform.Sounds.Error();
+        if (Settings.PlaySounds) Sounds.Error();
         Speak(message);
         Status(message, error: true);
     }
