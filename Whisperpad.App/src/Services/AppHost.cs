@@ -232,7 +232,7 @@ internal static class AppHost
         }
         else
         {
-            _native?.RegisterHotkey(HotkeyCancel, new HotkeyGesture(HotkeyModifiers.None, 0x1B));
+            _native?.RegisterHotkey(HotkeyCancel, new HotkeyGesture(HotkeyModifiers.None, (uint)Windows.System.VirtualKey.Escape));
         }
     }
 

@@ -199,7 +199,7 @@ public sealed partial class CloudPage : Page
         AppHost.Vault.Remove(provider.Id);
         if (AppHost.Settings.ModelId == "cloud-" + provider.Id)
         {
-            AppHost.Settings.ModelId = "parakeet-tdt-0.6b-v3";
+            AppHost.Settings.ModelId = ModelCatalog.DefaultModelId;
             AppHost.SaveSettings();
         }
 

@@ -168,7 +168,7 @@ public sealed partial class WhisperCppEngine : ITranscriptionEngine
         var clock = System.Diagnostics.Stopwatch.StartNew();
         await using var processor = _factory!.CreateBuilder().WithLanguage("en").WithThreads(EngineFactory.CpuThreads).Build();
         // 16,000 zero samples are one second at the 16 kHz rate Whisper expects.
-        await foreach (var _ in processor.ProcessAsync(new float[16_000], ct).ConfigureAwait(false)) { }
+        await foreach (var _ in processor.ProcessAsync(new float[AudioClip.Rate], ct).ConfigureAwait(false)) { }
         _warm = true;
         Log.Info($"Whisper GPU warm-up took {clock.ElapsedMilliseconds} ms");
     }
