@@ -282,6 +282,6 @@ internal static class AppHost
         Controller.Dispose();
         Window?.Close();
         _native?.Dispose();
-        Microsoft.UI.Xaml.Application.Current.Exit();
+        Application.Current.Exit();
     }
 }

@@ -22,7 +22,7 @@ internal static class UpdateService
             var announcement = $"Whisperpad has been updated to version {updatedTo}.";
             // Low priority lets the announcement wait until startup work already queued on the UI
             // thread has run.
-            AppHost.Dispatcher.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low,
+            AppHost.Dispatcher.TryEnqueue(DispatcherQueuePriority.Low,
                 () => Announcer.Announce(announcement));
             Log.Info(announcement);
         }

@@ -72,8 +72,8 @@ public sealed partial class DictatePage : Page
     /// Not marshalled to the dispatcher, unlike the vault handler, so Refresh touches controls on
     /// whatever thread raises Downloads.Changed.
     /// </summary>
-    private void OnDownloadChanged(string a) => Refresh();
-    private void OnVaultChanged(string a) => DispatcherQueue.TryEnqueue(Refresh);
+    private void OnDownloadChanged(string modelId) => Refresh();
+    private void OnVaultChanged(string providerId) => DispatcherQueue.TryEnqueue(Refresh);
 
     // ---- presentation --------------------------------------------------------
 
