@@ -133,7 +133,7 @@ public sealed class AudioClip
 
     sealed class StereoToMonoOrDownmix(ISampleProvider source) : ISampleProvider
     {
-        readonly ISampleProvider source = source;
+        readonly ISampleProvider _source = source;
         readonly int _channels = source.WaveFormat.Channels;
         float[] _buffer = [];
 
@@ -145,7 +145,7 @@ public sealed class AudioClip
             var need = count * _channels;
             if (_buffer.Length < need) _buffer = new float[need];
             // Integer division drops any incomplete trailing frame.
-            int framesRead = source.Read(_buffer, 0, need) / _channels;
+            int framesRead = _source.Read(_buffer, 0, need) / _channels;
             for (int i = 0; i < framesRead; i++)
             {
                 float sum = 0;

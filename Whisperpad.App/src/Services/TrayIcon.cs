@@ -110,7 +110,7 @@ internal sealed class TrayIcon : IDisposable
     {
         if (_icons.TryGetValue(name, out var existing)) return existing;
         var path = Path.Combine(AppContext.BaseDirectory, "Assets", name);
-        var size = GetSystemMetrics(SmCxsmallicon);
+        var size = GetSystemMetrics(SmCxsmicon);
         var handle = LoadImage(nint.Zero, path, ImageIcon, size, size, LrLoadfromfile);
         _icons[name] = handle;
         return handle;
@@ -186,7 +186,7 @@ internal sealed class TrayIcon : IDisposable
 
     private const uint MfGrayed = 0x1, MfSeparator = 0x800;
     private const uint TpmLeftalign = 0x0000;
-    private const int SmCxsmallicon = 49;
+    private const int SmCxsmicon = 49;
     private const uint ImageIcon = 1, LrLoadfromfile = 0x10;
 
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
