@@ -73,7 +73,7 @@ internal sealed class NativeHost : IDisposable
                     // With tray version 4, the low word of lParam is the event, and wParam carries
                     // the anchor x and y as signed 16-bit values. They can be negative on monitors
                     // left of or above the primary one.
-                    TrayMessage?.Invoke((uint)(lParam & 0xFFFF), (int)(short)(wParam & 0xFFFF), (int)(short)((wParam >> 16) & 0xFFFF));
+                    TrayMessage?.Invoke((uint)(lParam & 0xFFFF), (short)(wParam & 0xFFFF), (short)((wParam >> 16) & 0xFFFF));
                     return nint.Zero;
                 case WM_COMMAND:
                     // The low word is the menu item id from the tray menu.

@@ -46,7 +46,7 @@ public sealed class ModelItem : INotifyPropertyChanged
     public void Refresh() => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(StatusText)));
 
     /// <summary>
-    /// Gives the full row text, such as "Base (recommended), Downloaded, in use".
+    /// Gives the full row text, such as "Parakeet TDT 0.6B v3 (recommended), Downloaded, in use".
     /// </summary>
     public override string ToString() => $"{Title}, {StatusText}";
 }
